@@ -1,0 +1,12 @@
+global using Application = System.Windows.Application;
+global using Brushes = System.Windows.Media.Brushes;
+global using Button = System.Windows.Controls.Button;
+global using CheckBox = System.Windows.Controls.CheckBox;
+global using Color = System.Windows.Media.Color;
+global using ComboBox = System.Windows.Controls.ComboBox;
+global using ListBox = System.Windows.Controls.ListBox;
+global using MessageBox = System.Windows.MessageBox;
+global using MessageBoxButton = System.Windows.MessageBoxButton;
+global using MessageBoxImage = System.Windows.MessageBoxImage;
+global using RadioButton = System.Windows.Controls.RadioButton;
+global using Rectangle = System.Windows.Shapes.Rectangle;
