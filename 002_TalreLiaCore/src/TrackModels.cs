@@ -64,3 +64,5 @@ public readonly record struct BoxF(float X, float Y, float W, float H)
 }
 
 public readonly record struct PixelRect(int X, int Y, int Width, int Height);
+
+public readonly record struct Detection(BoxF Box, float Score);

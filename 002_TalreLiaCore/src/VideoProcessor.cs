@@ -213,3 +213,5 @@ public sealed class VideoProcessor
         }
     }
 }
+
+public sealed record PreviewResult(byte[] Png, int FaceCount);

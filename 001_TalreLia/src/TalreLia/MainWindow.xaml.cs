@@ -269,14 +269,14 @@ public partial class MainWindow : Window
     private BlurOptions ReadOptions() => new()
     {
         Effect = EffPixel.IsChecked == true ? EffectType.Pixelate
-               : EffSolid.IsChecked == true ? EffectType.SolidFill
+               : EffSolid.IsChecked == true ? EffectType.Solid
                : EffEye.IsChecked == true ? EffectType.EyeBar
-               : EffEllipse.IsChecked == true ? EffectType.EllipseBlur
+               : EffEllipse.IsChecked == true ? EffectType.SoftEllipse
                : EffectType.Blur,
         Strength = StrLight.IsChecked == true ? Strength.Light
                  : StrStrong.IsChecked == true ? Strength.Strong : Strength.Medium,
-        Quality = QLow.IsChecked == true ? Quality.Fast
-                : QHigh.IsChecked == true ? Quality.High : Quality.Standard,
+        Quality = QLow.IsChecked == true ? Quality.Low
+                : QHigh.IsChecked == true ? Quality.High : Quality.Medium,
         Sensitivity = (int)Math.Round(SensSlider.Value),
         ExpandRatio = (float)(ExpandSlider.Value / 100.0),
         HoldFrames = (int)Math.Round(HoldSlider.Value),
