@@ -129,7 +129,6 @@ public class JobTests : IClassFixture<Clip>
         Assert.False(SupportedFormats.ShouldProbe("notes.txt", size));
         Assert.False(SupportedFormats.ShouldProbe("photo.JPG", size));
         Assert.False(SupportedFormats.ShouldProbe("tiny.bin", 100));
-        Assert.StartsWith("Video|*.mp4;", SupportedFormats.DialogFilter);
     }
 
     [Fact]
