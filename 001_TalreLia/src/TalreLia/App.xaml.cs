@@ -26,8 +26,8 @@ namespace TalreLia
                 try
                 {
                     // The self-test runs on a pool thread and is waited on synchronously, so the
-                    // UI thread blocks without its continuations needing the dispatcher, which has
-                    // no loop running yet.
+                    // UI thread blocks without its continuations needing the dispatcher, whose loop
+                    // this wait holds up.
                     bool ok = Task.Run(() => Core.SelfTest.RunAsync(AppContext.BaseDirectory, logPath)).GetAwaiter().GetResult();
                     code = ok ? 0 : 1;
                 }
