@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
-using WpfFreezable = System.Windows.Freezable;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace TalreLia;
@@ -122,7 +121,7 @@ public sealed class VideoJob : INotifyPropertyChanged
     private static WpfBrush Frozen(WpfColor c)
     {
         var b = new WpfSolidColorBrush(c);
-        ((WpfFreezable)b).Freeze();
+        b.Freeze();
         return b;
     }
 }
