@@ -92,11 +92,11 @@ public static class MediaProbe
             }
         }
 
-        var format = 0.0;
+        var formatDuration = 0.0;
         var startTime = 0.0;
         if (root.TryGetProperty("format", out var fmt))
         {
-            format = Dbl(Str(fmt, "duration"));
+            formatDuration = Dbl(Str(fmt, "duration"));
             startTime = Dbl(Str(fmt, "start_time"));
         }
 
@@ -104,7 +104,7 @@ public static class MediaProbe
         {
             // With no video stream the result still carries the container duration and audio
             // details, with a fallback rate of 30.
-            return new VideoInfo(false, -1, 0, 0, 0, "30", 30, format, "", hasAudio, audioCodec);
+            return new VideoInfo(false, -1, 0, 0, 0, "30", 30, formatDuration, "", hasAudio, audioCodec);
         }
 
         var v = video.Value;
@@ -115,7 +115,7 @@ public static class MediaProbe
                   ?? "30";
         // Container duration wins; the stream's own duration is used only when the container gives
         // none.
-        var duration = format > 0 ? format : Dbl(Str(v, "duration"));
+        var duration = formatDuration > 0 ? formatDuration : Dbl(Str(v, "duration"));
         var vduration = Dbl(Str(v, "duration"));
         if (vduration <= 0 && v.TryGetProperty("tags", out var tags))
         {
