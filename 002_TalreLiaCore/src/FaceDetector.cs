@@ -134,9 +134,9 @@ namespace TalreLia.Core
                     // Each output is assumed to be a row-major grid of the padded blob at this
                     // stride; n is cut to the shortest buffer so a shape mismatch can't read out
                     // of range.
-                    int cols = blobW / stride, rowsN = blobH / stride, num = rowsN * cols;
-                    float[] cls = Read(outs[k]), obj = Read(outs[k + 3]), bb = Read(outs[k + 6]);
-                    int n = System.Math.Min(num, System.Math.Min(cls.Length, System.Math.Min(obj.Length, bb.Length / 4)));
+                    int cols = blobW / stride, rows = blobH / stride, cells = rows * cols;
+                    float[] cls = Read(outs[k]), obj = Read(outs[k + Strides.Length]), bb = Read(outs[k + 2 * Strides.Length]);
+                    int n = System.Math.Min(cells, System.Math.Min(cls.Length, System.Math.Min(obj.Length, bb.Length / 4)));
                     for (int i = 0; i < n; i++)
                     {
                         // The score is the geometric mean of the class and objectness values, each
