@@ -40,7 +40,7 @@ namespace TalreLia.Core
         {
             int minDim = System.Math.Min(roi.Width, roi.Height);
             // Sigma is a fraction of the shorter side, so the blur looks the same relative to face
-            // size: a 200px face at Normal gets sigma 22.
+            // size: a 200px face at Medium gets sigma 22.
             double frac = s switch { Strength.Light => 0.07, Strength.Strong => 0.16, _ => 0.11 };
             double sigma = System.Math.Max(1.0, minDim * frac);
 
@@ -88,7 +88,7 @@ namespace TalreLia.Core
             using OpenCvSharp.Mat roi = new OpenCvSharp.Mat(frame, r);
             int mn = System.Math.Min(r.Width, r.Height);
             // Block counts are set for the shorter side, and the longer side gets proportionally
-            // more: a 300x200 region at Normal gives 13x9 blocks.
+            // more: a 300x200 region at Medium gives 13x9 blocks.
             int bw = System.Math.Max(1, r.Width * blocks / mn);
             int bh = System.Math.Max(1, r.Height * blocks / mn);
             using OpenCvSharp.Mat small = new OpenCvSharp.Mat();
